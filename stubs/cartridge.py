@@ -51,9 +51,10 @@ def main():
     flash, command = sys.argv[1], sys.argv[2:]
     master, slave = os.openpty()
     tty.setraw(slave)
-    n = os.ttyname(slave).rsplit('/', 1)[1]
+    pts = os.ttyname(slave)
+    n = pts.rsplit('/', 1)[1]
     link = '/dev/ttyUSB' + n
-    os.symlink(os.ttyname(slave), link)
+    os.symlink(pts, link)
     try:
         threading.Thread(target=serve, args=(master, flash), daemon=True).start()
         script = ('mount -t tmpfs tty /sys/class/tty && mkdir -p /sys/class/tty/ttyUSB%s/device/tty'
