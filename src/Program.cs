@@ -126,9 +126,9 @@ namespace sms_loader
                     port.PortName = portNames[i];
                     port.BaudRate = 921600;                    
                     port.Open();
+                    open = true;
                     port.Write("USBm+t");
                     port.ReadTimeout = 500;
-                    open = true;
                     byte b = (byte)port.ReadByte();
                     if (b != 107) 
                         throw new Exception("no response from " + portNames[i]);                                      

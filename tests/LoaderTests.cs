@@ -11,6 +11,7 @@ namespace sms_loader.Tests
     {
         private static readonly string loader = Path.Combine(AppContext.BaseDirectory, "sms_loader");
         private static readonly string cartridge = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/cartridge.py"));
+        private static readonly string hungUpPort = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../hung_up_port.py"));
         private readonly string dir = Directory.CreateTempSubdirectory().FullName;
 
         private string flash => Path.Combine(dir, "flash.bin");
@@ -26,11 +27,11 @@ namespace sms_loader.Tests
             return output;
         }
 
-        private string load(byte[] image)
+        private string load(byte[] image, params string[] before)
         {
             string file = Path.Combine(dir, "image.bin");
             File.WriteAllBytes(file, image);
-            return run("python3", cartridge, flash, loader, file);
+            return run("python3", [cartridge, flash, .. before, loader, file]);
         }
 
         [Fact]
@@ -65,6 +66,9 @@ namespace sms_loader.Tests
             Assert.Contains("upload os", output);
             Assert.Contains("success!!!", output);
             Assert.Equal(image, File.ReadAllBytes(flash));
+
+            // A port that opens but fails the probe is closed again, so the cartridge is still found.
+            Assert.Contains("success!!!", load(image, "python3", hungUpPort));
         }
 
         [Fact]
